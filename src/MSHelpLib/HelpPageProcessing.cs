@@ -825,13 +825,13 @@ namespace MSHelpLib
 
 		/// <summary>
 		/// Both paths go through GetFullPath, so ".." segments are collapsed before the prefix
-		/// test. The trailing backslash stops a sibling such as "C:\Work2" from matching the base
+		/// test. The trailing separator stops a sibling such as "C:\Work2" from matching the base
 		/// "C:\Work". The comparison ignores case.
 		/// </summary>
 		private bool IsInsideTempDir(string path)
 		{
 			string baseDir = Path.GetFullPath(m_TempDir);
-			if (!baseDir.EndsWith(@"\"))
+			if (!baseDir.EndsWith(@"\") && !baseDir.EndsWith("/"))
 				baseDir += @"\";
 			string fullPath = Path.GetFullPath(path);
 			return fullPath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase);

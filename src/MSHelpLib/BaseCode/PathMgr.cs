@@ -59,12 +59,12 @@ namespace MSHelpLib.BaseCode
 				string m_Path = "";
 				if (m_ServerName != "")
 				{
-					m_Path += @"\\" + m_ServerName;
+					m_Path += @"\\" + m_ServerName + @"\";
 				}
 				else if(m_Drive != "")
 				{
 					//the path was abolute, so add in the drive that was there.
-					m_Path += m_Drive;
+					m_Path += m_Drive + @"\";
 				}
 				else
 				{

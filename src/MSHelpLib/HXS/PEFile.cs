@@ -111,9 +111,11 @@ namespace MSHelpLib.HXS
 
 		public bool MoveToStartOfSection(string SectionName)
 		{
-			// The order matters: each step reads from where the previous one stopped.
+			// The order matters: each step reads from where the previous one stopped, and the
+			// signature from where the DOS header points.
 			if (!this.ReadDosImageHeader())//start at beginning of file
 				return false;
+			this.st.BaseStream.Seek(this.dosHeader.lfanew, SeekOrigin.Begin);//the PE signature
 			if (!this.ReadPESig())
 				return false;
 			if (!this.ReadCOFFHeader())
@@ -128,7 +130,7 @@ namespace MSHelpLib.HXS
 				if ( 0 == sh.FieldName.ToLower().CompareTo(SectionName.ToLower()))
 				{
 					//found our section!
-					this.st.BaseStream.Seek(sh.VirtualAddress + sh.VirtualSize, SeekOrigin.Begin);
+					this.st.BaseStream.Seek(sh.PointerToRawData, SeekOrigin.Begin);
 					return true;
 				}
 			}
