@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Runtime.CompilerServices;
+using MSHelpLib.CHM.Decoding;
 using MSHelpLib.HXS.Decoding;
 
 namespace MSHelpLib.BaseCode
@@ -76,6 +77,10 @@ namespace MSHelpLib.BaseCode
 			if (ext == ".hxs" || ext == ".hxi")
 			{
 				helpFile = new HXSFile(this, FileName, m_Flags, new StatusHandler(OnStatus), new ProgressHandler(OnProgress));
+			}
+			else if (ext == ".chm")
+			{
+				helpFile = new CHMFile(this, FileName, m_Flags, new StatusHandler(OnStatus), new ProgressHandler(OnProgress));
 			}
 
 			if (helpFile == null || helpFile.FInfo == null || !helpFile.FInfo.Exists)

@@ -236,7 +236,10 @@ namespace MSHelpLib.BaseCode
 				// Search is for AND not OR searches, so if one wasn't found
 				// then we are done - even if we did get a match for a previous word
 				if (SearchIndex.ContainsKey(strWord) == false)
+				{
+					Results = null;
 					break;
+				}
 
 				// Get array list
 				ArrayList al = (ArrayList)SearchIndex[strWord];
