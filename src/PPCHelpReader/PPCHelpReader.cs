@@ -191,8 +191,8 @@ namespace PPCHelpReader
             }
             
             ShowProgress( false ) ;
-            tabControl1.Visible = false ;
-            tabControl1.Enabled = false ;
+            tabControl1.Visible = helpSystem != null ;
+            tabControl1.Enabled = helpSystem != null ;
         }
         private void mruMenu_MRUHandlerEvent( int number, string FileName )
         {
@@ -568,6 +568,7 @@ namespace PPCHelpReader
                 helpSystem = null ;
             }
             string FileName = "";
+            openFileDialog1.InitialDirectory = GetInitialDir() ;
             if( openFileDialog1.ShowDialog() == DialogResult.OK  ) 
             {
                 Cursor.Current  =  Cursors.WaitCursor;
@@ -1401,7 +1402,7 @@ namespace PPCHelpReader
             }
             if( e.Column == 2 )
             {
-                sort = "Rating " + (ascSort ? "ASC" : "DESC") ;
+                sort = "Rank " + (ascSort ? "ASC" : "DESC") ;
             }
 
             ascSort = !ascSort;
@@ -1449,6 +1450,7 @@ namespace PPCHelpReader
                 //////////////////////////////////////////////
                 //use an image attribute to allow stretching
                 System.Drawing.Imaging.ImageAttributes attibutes = new System.Drawing.Imaging.ImageAttributes() ;
+                attibutes.SetWrapMode( System.Drawing.Drawing2D.WrapMode.TileFlipXY ) ;
                 e.Graphics.DrawImage( m_BackgroundImage, new Rectangle( 0, 0, this.Width, this.Height ), 0, 0, this.Width, 1, GraphicsUnit.Pixel, attibutes );
             }
         }
