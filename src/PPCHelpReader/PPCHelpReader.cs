@@ -186,6 +186,8 @@ namespace PPCHelpReader
                     {
                         FileNameToOpen = FileNameToOpen.ToLower().Replace( Info.Extension.ToLower(), ".hxs" );
                     }
+                    // Under Mono the tabs are filled (SelectedIndexChanged) only once their control has a window
+                    IntPtr tabsHandle = tabControl1.Handle ;
                     OpenHelpFile( new FileInfo( FileNameToOpen ) ) ;
                 }
             }

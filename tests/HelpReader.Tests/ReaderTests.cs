@@ -112,6 +112,7 @@ namespace HelpReader.Tests
 			TabControl tabs = (TabControl)Field(reader, "tabControl1");
 			Assert.True(tabs.Enabled);
 			Assert.Equal(3, tabs.TabPages.Count);
+			Assert.Equal(3, ((TreeView)Field(reader, "tvContents")).Nodes.Count);
 			reader.Dispose();
 		}
 
