@@ -1067,6 +1067,7 @@ namespace PPCHelpReader
                                 if( NewTOC != null )
                                 {
                                     tvContents.SelectedNode = NewTOC.treeNode;
+                                    _Url2 = NewTOC.Url ;
                                     tmpTopic = NewTOC.Name ;
                                     ArticalName = NewTOC.Name ;
                                 }
