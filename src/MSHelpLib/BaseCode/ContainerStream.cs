@@ -162,6 +162,15 @@ namespace MSHelpLib.BaseCode
 
 		protected byte[] ReadBytes(FileStream stream, long offset, long length)
 		{
+			return ReadBytes(stream, offset, length, m_FileName);
+		}
+
+		/// <summary>
+		/// Exactly length bytes from offset; what names the data in the error when the stream
+		/// ends first
+		/// </summary>
+		internal static byte[] ReadBytes(Stream stream, long offset, long length, string what)
+		{
 			byte[] data = new byte[length];
 			stream.Seek(offset, SeekOrigin.Begin);
 			int read = 0;
@@ -169,7 +178,7 @@ namespace MSHelpLib.BaseCode
 			{
 				int n = stream.Read(data, read, data.Length - read);
 				if (n <= 0)
-					throw new EndOfStreamException(m_FileName + " is truncated");
+					throw new EndOfStreamException(what + " is truncated");
 				read += n;
 			}
 			return data;

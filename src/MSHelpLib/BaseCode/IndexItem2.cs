@@ -50,9 +50,7 @@ namespace MSHelpLib.BaseCode
 						return ((IndexItem2)Children[0]).FullURL;
 					return "";
 				}
-				if (Url.IndexOf("::") >= 0 || Url.IndexOf("://") >= 0 || helpFile == null)
-					return Url;
-				return helpFile.UrlPrefix + helpFile.FileName + "::/" + Url.TrimStart('/');
+				return MSHelper.TopicUrl(helpFile, Url);
 			}
 		}
 

@@ -16,8 +16,6 @@ namespace MSHelpLib.BaseCode
 		private int m_FramesPerReset;
 		private LZXDecoder m_Decoder;
 
-		// Compressed bytes of the reset interval being decoded
-		private byte[] m_Input;
 		// The frame the decoder gives next, -1 when it must start at a reset point
 		private long m_NextFrame = -1;
 		// The last frame decoded
@@ -66,17 +64,6 @@ namespace MSHelpLib.BaseCode
 				m_FramesPerReset = int.MaxValue;
 
 			m_Decoder = new LZXDecoder(windowBits);
-		}
-
-		/// <summary>
-		/// Uncompressed length of the section
-		/// </summary>
-		public long Length
-		{
-			get
-			{
-				return m_Length;
-			}
 		}
 
 		/// <summary>
@@ -145,19 +132,9 @@ namespace MSHelpLib.BaseCode
 			if (next < m_FrameOffsets.Length)
 				end = m_FrameOffsets[next];
 
-			m_Input = new byte[end - start];
-			m_Stream.Seek(m_ContentOffset + start, SeekOrigin.Begin);
-			int read = 0;
-			while (read < m_Input.Length)
-			{
-				int n = m_Stream.Read(m_Input, read, m_Input.Length - read);
-				if (n <= 0)
-					throw new EndOfStreamException("LZX content truncated");
-				read += n;
-			}
-
+			byte[] input = ContainerStream.ReadBytes(m_Stream, m_ContentOffset + start, end - start, "LZX content");
 			m_Decoder.Reset();
-			m_Decoder.SetInput(m_Input, 0, m_Input.Length);
+			m_Decoder.SetInput(input, 0, input.Length);
 		}
 	}
 }

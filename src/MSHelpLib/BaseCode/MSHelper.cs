@@ -10,6 +10,17 @@ namespace MSHelpLib.BaseCode
 	public class MSHelper
 	{
 		/// <summary>
+		/// The URL a topic is opened with: prefix + help file + "::/" + local. A local that
+		/// already is a URL, or one without a help file, is returned as it is.
+		/// </summary>
+		public static string TopicUrl(IHelpFile helpFile, string local)
+		{
+			if (local.IndexOf("::") >= 0 || local.IndexOf("://") >= 0 || helpFile == null)
+				return local;
+			return helpFile.UrlPrefix + helpFile.FileName + "::/" + local.TrimStart('/');
+		}
+
+		/// <summary>
 		/// A keyword with no link of its own and a single topic under it takes that topic's link.
 		/// </summary>
 		public static void CompactIndex(ArrayList index)

@@ -52,9 +52,7 @@ namespace MSHelpLib.BaseCode
 		{
 			get
 			{
-				if (Local.IndexOf("::") >= 0 || Local.IndexOf("://") >= 0 || AssociatedFile == null)
-					return Local;
-				return AssociatedFile.UrlPrefix + AssociatedFile.FileName + "::/" + Local.TrimStart('/');
+				return MSHelper.TopicUrl(AssociatedFile, Local);
 			}
 		}
 
