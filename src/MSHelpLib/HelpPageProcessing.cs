@@ -292,9 +292,10 @@ namespace MSHelpLib
 					FileNames.Clear();
 			}
 
+			// The anchor keeps its '#'.
 			if (m_Anchor != "")
 			{
-				FileName = FileName + "#" + m_Anchor;
+				FileName = FileName + m_Anchor;
 			}
 			return FileName;
 		}
@@ -440,7 +441,7 @@ namespace MSHelpLib
 			FileName = FileName.Trim().Trim(delimStr.ToCharArray());
 			if (FileName == "")
 				return "";
-			if (FileName.ToLower().StartsWith("http://"))
+			if (FileName.ToLower().StartsWith("http://") || FileName.ToLower().StartsWith("https://"))
 				return "";
 			
 			string HelpFileName = "";
@@ -567,7 +568,9 @@ namespace MSHelpLib
 			foreach(HtmlNode nod in mshlinks)
 			{
 				nod.Name = "a";
-				// A keywords value of "foo" becomes href "foo.htm".
+				// A keywords value of "foo" becomes href "foo.htm"; a link without one keeps no href.
+				if (nod.Attributes["keywords"] == null)
+					continue;
 				string keyword =nod.Attributes["keywords"].Value;
 				
 				nod.Attributes["keywords"].Name = "href";
@@ -582,6 +585,9 @@ namespace MSHelpLib
 				foreach(HtmlAttribute att in SrcSearch)
 				{
 					string FileName = ProcessFind(att.Value);
+					// A web address is left as it is.
+					if (FileName == "")
+						continue;
 					if (!al.Contains(FileName))
 					{
 						// ".js" references are still rewritten, but they are never queued for
@@ -607,6 +613,8 @@ namespace MSHelpLib
 					continue;
 				
 				string FileName = ProcessFind(att.Value);
+				if (FileName == "")
+					continue;
 				if (!al.Contains(FileName))
 				{
 					if (!FileName.ToUpper().EndsWith(".JS"))
@@ -693,10 +701,9 @@ namespace MSHelpLib
 				{
 					FileName = FileName.Substring(0,Pos);
 				}
-				FileInfo fi = new FileInfo(FileName.Replace(@"\","/"));
-
-				// Fullname will contain the full MS-help path, so we can be carefull to doube check for duplicates
-				string NewTempPath =  m_TempDir + fi.FullName;
+				// The topic's own path under the work folder, where ExtractFile writes it too, so
+				// duplicates can be checked
+				string NewTempPath =  m_TempDir + FileName;
 				NewTempPath = NewTempPath.Replace("/",@"\");
 				NewTempPath = NewTempPath.Replace(@"\\",@"\");
 				if (!File.Exists(NewTempPath))
@@ -797,12 +804,13 @@ namespace MSHelpLib
 				{
 					return false;
 				}
+				FileStream FS = null;
 				try
 				{
 					m_HelpSystem.OnStatus((int)ProcessingLevel.File_Level,"Extracting '"+fi2.FileName+"'");
 					// CreateNew fails if the file already exists; the inner catch then returns
 					// false. A null stream leaves an empty file.
-					FileStream FS = new FileStream(NewFile,FileMode.CreateNew);
+					FS = new FileStream(NewFile,FileMode.CreateNew);
 					MemoryStream iString = m_HelpSystem.Extract(fi2);
 					if (iString != null)
 					{
@@ -814,6 +822,8 @@ namespace MSHelpLib
 				}
 				catch (Exception)
 				{
+					if (FS != null)
+						FS.Close();
 					return false;
 				}
 			}

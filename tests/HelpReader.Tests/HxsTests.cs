@@ -42,6 +42,7 @@ namespace HelpReader.Tests
 			hxs.Add("/html/pad.txt", new string(' ', 0x10000 - 10 - Intro.Length), true);
 			hxs.Add("/html/setup.htm", "<html><body><h1>Setup</h1>\n<p>A purple giraffe installs the reader.</p>\n</body></html>\n", true);
 			hxs.Add("/html/tips.htm", "<html><body><h1>Tips</h1>\n<p>Choose purple text.</p>\n</body></html>\n", true);
+			hxs.Add("/html/notes.html", System.Text.Encoding.GetEncoding(1252).GetBytes("<html><body><p>Caf\u00e9 orchids</p></body></html>\n"), true);
 			hxs.Add("/html/dot.gif", Gif, false);
 			hxs.Add("/html/style.css", "body { font-family: sans-serif; }", false);
 			if (binary)
@@ -67,7 +68,7 @@ namespace HelpReader.Tests
 					+ "<HelpTOCNode Title=\"Setup\" Url=\"html/setup.htm\"/>\n<HelpTOCNode Title=\"Tips\" Url=\"html/tips.htm\"/>\n"
 					+ "</HelpTOCNode>\n</HelpTOC>\n", true);
 				hxs.Add("/help.hxk", "<?xml version=\"1.0\"?>\n<!DOCTYPE HelpIndex>\n<HelpIndex Name=\"K\" DTDVersion=\"1.0\">\n"
-					+ "<Keyword Term=\"purple\"><Jump Url=\"html/tips.htm\"/><Keyword Term=\"giraffe\"><Jump Url=\"html/setup.htm\"/></Keyword></Keyword>\n"
+					+ "<Keyword Term=\"purple\"><Jump Url=\"html/tips.htm\"></Jump><Keyword Term=\"giraffe\"><Jump Url=\"html/setup.htm\"/></Keyword><Keyword Term=\"violet\"/></Keyword>\n"
 					+ "<Keyword Term=\"installing\"><Jump Url=\"html/setup.htm\"/></Keyword>\n</HelpIndex>\n", false);
 			}
 			hxs.Save(m_Hxs);
@@ -115,7 +116,38 @@ namespace HelpReader.Tests
 		public void ContentsFromHxt()
 		{
 			Write(false);
-			AssertContents(Open(ParseFlags.Defaults));
+			HelpSystem helpSystem = Open(ParseFlags.Defaults);
+			AssertContents(helpSystem);
+			// A file without A-links is disposed of
+			((IDisposable)helpSystem.GetHelpFile(0)).Dispose();
+		}
+
+		[Fact]
+		public void BinaryContentsCountRecordsThatMakeNoEntry()
+		{
+			Write(true);
+			// A missing topic that opens a level, and a topic and a name that are placeholders,
+			// make no entry; the ids after them still match the parent fields
+			Help2Index index = new Help2Index();
+			int setup = index.Topic("Setup", "html/setup.htm");
+			int zero = index.Topic("0", "html/tips.htm");
+			index.TocEntry(setup, null, false);
+			index.TocEntry(99, null, true);
+			index.TocEntry(zero, null, false);
+			index.TocEntry(0, "0", false);
+			index.TocEntry(0, "Folder", true);
+			index.TocEntry(0, "Sub", true);
+			index.TocEntry(setup, null, false, 5);
+			index.TocEntry(0, "Last", false);
+			HxsWriter hxi = new HxsWriter();
+			index.AddTo(hxi);
+			hxi.Save(Path.ChangeExtension(m_Hxs, ".hxi"));
+
+			ArrayList toc = ((BaseHelpFile)Open(ParseFlags.Defaults).GetHelpFile(0)).TOC;
+			Assert.Equal(new[] { "Setup", "Folder" }, Names(toc));
+			TOCItem folder = (TOCItem)toc[1];
+			Assert.Equal(new[] { "Sub", "Last" }, Names(folder.Children));
+			Assert.Equal(new[] { "Setup" }, Names(((TOCItem)folder.Children[0]).Children));
 		}
 
 		[Fact]
@@ -145,6 +177,9 @@ namespace HelpReader.Tests
 			SearchResultsTable hits = helpSystem.PerformSearch("purple giraffe");
 			Assert.Single(hits.Rows);
 			Assert.Equal("ms-help:" + m_Hxs + "::/html/setup.htm", ((SearchResultsRow)hits.Rows[0]).URL);
+			// A .html page is indexed too; repeated and trailing spaces only part words
+			Assert.Single(helpSystem.PerformSearch("orchids").Rows);
+			Assert.Single(helpSystem.PerformSearch("purple  giraffe ").Rows);
 		}
 
 		[Fact]
@@ -168,6 +203,9 @@ namespace HelpReader.Tests
 			Assert.Contains("Welcome to the help file", File.ReadAllText(page));
 			Assert.Equal(Gif, File.ReadAllBytes(Path.Combine(workDir, "html", "dot.gif")));
 			Assert.Contains("sans-serif", File.ReadAllText(Path.Combine(workDir, "html", "style.css")));
+			Assert.EndsWith("MSHelpPage.htm#top", new HelpPageProcessing(helpSystem, intro.Url + "#top", workDir, "").Process());
+			// Without a UTF-8 mark, a page is read in the file's text encoding
+			Assert.Contains("Caf\u00e9", helpSystem.ExtractAsText(helpSystem.FindFile("notes.html")));
 			// A link as written in the page finds its topic, and so does a path in either form
 			Assert.Equal("/html/setup.htm", helpSystem.FindFile("setup.htm").FileName);
 			Assert.Equal("/html/setup.htm", helpSystem.FindFile(@"\HTML\Setup.htm").FileName);

@@ -312,12 +312,15 @@ namespace HelpReader.Tests
 
 		/// <summary>
 		/// A table of contents entry: a topic, or for topic 0 a title without a page; opens
-		/// makes the entries that follow its children (flags 1 and 8)
+		/// makes the entries that follow its children (flags 1 and 8); closesTo, when not 0,
+		/// names the entry whose children follow this one (flag 16)
 		/// </summary>
-		public void TocEntry(int topic, string title, bool opens)
+		public void TocEntry(int topic, string title, bool opens, int closesTo = 0)
 		{
 			m_TocId++;
-			Write(m_Toc, HxsWriter.Ints(topic, topic == 0 ? String(title) : 0, 0, opens ? 9 : 0, m_TocId, m_Parent, 0, 0));
+			if (closesTo != 0)
+				m_Parent = closesTo;
+			Write(m_Toc, HxsWriter.Ints(topic, topic == 0 ? String(title) : 0, 0, (opens ? 9 : 0) | (closesTo != 0 ? 16 : 0), m_TocId, m_Parent, 0, 0));
 			if (opens)
 				m_Parent = m_TocId;
 		}

@@ -30,6 +30,7 @@ namespace HelpReader.Tests
 				}
 				Assert.Equal(text.PointerToRawData, reader.BaseStream.Position);
 				Assert.False(pe.MoveToStartOfSection(".nosuch"));
+				Assert.True(pe.MoveToStartOfSection(".text"));
 			}
 		}
 

@@ -974,7 +974,7 @@ namespace MSHelpLib.BaseCode
 				//		a rare occurrence, it is still detected by " FF FE" and not FF FE 00 00 "). 
 				extractedStream.Read(headerBytes,0,3);
 				// Only the three-byte UTF-8 mark is skipped. A UTF-16 mark such as FF FE is left
-				// in place, and that data is then decoded byte by byte as ASCII or UTF-8. For a
+				// in place, and that data is then decoded with TextEncoding or UTF-8. For a
 				// 10-byte stream that starts with the mark, dataOffset becomes 3 and decodeLength
 				// becomes 7.
 				if (headerBytes[0] == 0xEF && headerBytes[1] == 0xBB && headerBytes[2] == 0xBF)
@@ -991,15 +991,15 @@ namespace MSHelpLib.BaseCode
 
 				// This first decode is only a probe for the text "UTF-8" in the markup. ASCII maps
 				// bytes above 127 to '?', so the probe cannot find a false match in multibyte
-				// data. The result is thrown away unless no charset marker is found.
+				// data. The result is thrown away.
 				htmlString = ascii.GetString(extractedStream.ToArray(), (int)dataOffset, decodeLength);
 
 				//reset the stream position
 				extractedStream.Seek(dataOffset, SeekOrigin.Begin);
 		
 				// Any occurrence of "UTF-8" anywhere in the text switches the decoder, not only a
-				// meta charset declaration. Without that match the text is decoded as ASCII, not
-				// with TextEncoding.
+				// meta charset declaration. Without that match the text is decoded with
+				// TextEncoding.
 				if (htmlString.ToUpper().IndexOf("UTF-8") != -1)
 				{
 					UTF8Encoding e = new UTF8Encoding();
@@ -1007,7 +1007,7 @@ namespace MSHelpLib.BaseCode
 				}
 				else
 				{
-					htmlString = ascii.GetString(extractedStream.ToArray(), (int)dataOffset, decodeLength);
+					htmlString = TextEncoding.GetString(extractedStream.ToArray(), (int)dataOffset, decodeLength);
 				}
 			}
 			catch (System.Exception eX)

@@ -64,8 +64,9 @@ namespace MSHelpLib.BaseCode
 			if (fileInfo == null || fileInfo.Length == 0)
 				return PAFEnum.Continue;
 
-			// Only pages whose extension ends in ".htm" are indexed.
-			if (Path.GetExtension(fileInfo.FileName.ToLower()).EndsWith(".htm") == false)
+			// Only pages whose extension ends in ".htm" or ".html" are indexed.
+			string extension = Path.GetExtension(fileInfo.FileName.ToLower());
+			if (extension.EndsWith(".htm") == false && extension.EndsWith(".html") == false)
 				return PAFEnum.Continue;
 
 			// Call back
@@ -82,13 +83,12 @@ namespace MSHelpLib.BaseCode
 
 			// Set to all low chars
 			strHtml = strHtml.ToLower();
-            // Entities are decoded before tags are stripped, so an encoded "&lt;" turns into "<"
-            // and can be removed with the tags.
-            strHtml = HttpUtility.HtmlDecode(strHtml);
 
 			// Remove HTML formatting
 			Regex TagStripper = new Regex(@"<[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.IgnorePatternWhitespace);
 			strHtml = TagStripper.Replace(strHtml, "");
+            // Entities are decoded after tags are stripped, so an encoded "&lt;" stays text.
+            strHtml = HttpUtility.HtmlDecode(strHtml);
 
 			// Remove unwanted words
 			StringBuilder sbHTML = new StringBuilder(strHtml);
@@ -114,7 +114,8 @@ namespace MSHelpLib.BaseCode
             sbHTML.Replace(" the ", " ");
             sbHTML.Replace(" now ", " ");
             sbHTML.Replace(" as ", " ");
-			strHtml = sbHTML.ToString();
+			// A closing space ends the last word of the page.
+			strHtml = sbHTML.ToString() + " ";
 
 			string strWord = "";
 
@@ -215,8 +216,8 @@ namespace MSHelpLib.BaseCode
 		{
 			// multiple words?
 			string strWords = text.ToLower();
-			// Words are separated by single spaces only, and each word must match an index key
-			// exactly in lower case.
+			// Words are separated by spaces, and each word must match an index key exactly in
+			// lower case.
 			string[] astrWords = strWords.Split(' ');
 
 			// Sort through each file and count how many times we've seen
@@ -231,6 +232,9 @@ namespace MSHelpLib.BaseCode
 			for(int i = 0 ; i < astrWords.Length ; i++)
 			{
 				string strWord = astrWords[i];
+				// A repeated or trailing space leaves an empty piece, which is no word.
+				if (strWord == "")
+					continue;
 
 				// No results were found for this word
 				// Search is for AND not OR searches, so if one wasn't found
@@ -314,8 +318,8 @@ namespace MSHelpLib.BaseCode
 			// Turn off Row filter so all records are availible
 			Results.DefaultView.RowFilter = "";
 
-			// Sort
-			Results.DefaultView.Sort = "rank";
+			// Sort, best first
+			Results.DefaultView.Sort = "rank desc";
 
 			return Results;
 		}

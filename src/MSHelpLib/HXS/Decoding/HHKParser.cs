@@ -69,6 +69,12 @@ namespace MSHelpLib.HXS.Decoding
 											ii2.Children.Add(ii);
 
 										ii2 = ii;
+										// A self-closing Keyword has no EndElement, so it is closed here.
+										if (xmlReader.IsEmptyElement)
+										{
+											iLevel--;
+											ii2 = (IndexItem2) s1.Pop();
+										}
 									}
 									else if (xmlReader.Name == "Jump")
 									{
@@ -91,6 +97,9 @@ namespace MSHelpLib.HXS.Decoding
 								break;
 
 							case XmlNodeType.EndElement:
+								// Only a Keyword's end closes a level; a Jump's end tag does not.
+								if (xmlReader.Name != "Keyword")
+									break;
 								iLevel--;
 								ii2 = (IndexItem2) s1.Pop();
 								break;  

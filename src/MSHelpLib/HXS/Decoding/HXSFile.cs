@@ -583,6 +583,8 @@ namespace MSHelpLib.HXS.Decoding
 					bin.ReadUInt32(); //next
 					bin.ReadUInt32(); //0
 
+					// Each record makes its own item, or none.
+					item = null;
 					try
 					{
 						// A nonzero topic id gives a linked entry. Otherwise only the display-name
@@ -600,27 +602,28 @@ namespace MSHelpLib.HXS.Decoding
 								if (URLStringsHash.ContainsKey(val.Word2))
 									loc = URLStringsHash[val.Word2].ToString();
 	
-								if(dn == "0")
-									continue;
-
-								item = new TOCItem(dn, loc, 0, "");
-								item.Tag = id;
-								item.Parent = parent;
-								item.AssociatedFile = this;
-
-								if (parent == null)
-									_toc.Add(item);
-								else
+								// A placeholder title makes no item, but the record still counts
+								// below.
+								if(dn != "0")
 								{
-									parent.Children.Add(item);
+									item = new TOCItem(dn, loc, 0, "");
+									item.Tag = id;
+									item.Parent = parent;
+									item.AssociatedFile = this;
+
+									if (parent == null)
+										_toc.Add(item);
+									else
+									{
+										parent.Children.Add(item);
+									}
 								}
 							}
 						}
-						else if(StringsHash.ContainsKey(displayName))
+						// A placeholder name makes no item, but the record still counts below.
+						else if(StringsHash.ContainsKey(displayName) && (string)StringsHash[displayName] != "0")
 						{
 							item = new TOCItem((string)StringsHash[displayName], "", 0, "");
-							if (item.Name == "0")
-								continue;
 
 							item.Tag = id;
 							item.Parent = parent;
@@ -637,12 +640,14 @@ namespace MSHelpLib.HXS.Decoding
 					catch (Exception) {}
 
 					// Both bits 1 and 8 set means this record opens a level, so the following
-					// records become its children.
+					// records become its children. A record without an item leaves them at the
+					// current level.
 					if ((flags & 9u) == 9u)
 					{
 						parents.Add(new DictionaryEntry(id, parent));
 						lastParentWithChildren = id;
-						parent = item;
+						if (item != null)
+							parent = item;
 					}
 
 					// Bit 16 closes levels. The code walks up from the current parent until it
@@ -794,12 +799,13 @@ namespace MSHelpLib.HXS.Decoding
 				}
 				if (success)
 				{
-					if (tocfile != null)
+					// A TOC or index already read from the .hxi is kept.
+					if (tocfile != null && this._toc == null)
 					{
 						OnStatus("Reading Binary Table of Contents");
 						ReadBinaryTOC(tocfile);
 					}
-					if (indexFile != null)
+					if (indexFile != null && this._indexKLinks == null)
 					{
 						OnStatus("Reading Binary Index");
 						ReadBinaryIndex(indexFile);
@@ -819,9 +825,10 @@ namespace MSHelpLib.HXS.Decoding
 					mmsucc = newWrapper.Extract(toc);
 					if (mmsucc != null && mmsucc.Length > 0)
 					{
-						Encoding ascii = new ASCIIEncoding();
+						// An XML file without an encoding declaration is UTF-8.
+						Encoding utf8 = new UTF8Encoding();
 						OnStatus("Reading Table of Contents file");
-						string hhc = ascii.GetString(mmsucc.ToArray(), 0, (int)mmsucc.Length);
+						string hhc = utf8.GetString(mmsucc.ToArray(), 0, (int)mmsucc.Length);
 				
 						_toc = HHCParser.ParseHHC(hhc, this);
 					}
@@ -968,7 +975,8 @@ namespace MSHelpLib.HXS.Decoding
 				local.ToLower().IndexOf("https://") >= 0 || 
 				local.ToLower().IndexOf("mailto:") >= 0 ||
 				local.ToLower().IndexOf("ftp://") >= 0 || 
-				local.ToLower().IndexOf("ms-its:") >= 0)
+				local.ToLower().IndexOf("ms-its:") >= 0 ||
+				local.ToLower().IndexOf(UrlPrefix) >= 0)
 				return local;
 
 			return UrlPrefix + _hxsFileName + "::/" + local;
@@ -988,9 +996,13 @@ namespace MSHelpLib.HXS.Decoding
 			{
 				if(disposing)
 				{
-					this._toc.Clear();
-					this._indexKLinks.Clear();
-					this._indexALinks.Clear();
+					// A file may have no TOC, no index or no A-links.
+					if (this._toc != null)
+						this._toc.Clear();
+					if (this._indexKLinks != null)
+						this._indexKLinks.Clear();
+					if (this._indexALinks != null)
+						this._indexALinks.Clear();
 					if (this._hxsFileInfo != null)
 						_hxsFileInfo = null;
 				}
