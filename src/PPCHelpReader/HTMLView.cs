@@ -71,10 +71,10 @@ namespace PPCHelpReader
 			OpenNETCF.Win32.RegistryKey cu = null;
 			try
 			{
-				// The key is opened only for reading; each Set call below writes its value back
-				// through its own key. If reading fails, the catch skips the remaining settings,
-				// so the menus and browser keep their defaults.
-				cu = OpenNETCF.Win32.Registry.CurrentUser.OpenSubKey("Software\\PPCHelpReader.NET");
+				// The key is created when it is not there yet, so the defaults below apply; each
+				// Set call below writes its value back through its own key. If reading fails, the
+				// catch skips the remaining settings, so the menus and browser keep their defaults.
+				cu = OpenNETCF.Win32.Registry.CurrentUser.CreateSubKey("Software\\PPCHelpReader.NET");
 
 				// The default of 2 selects Medium.
 				SetTextSize(Convert.ToInt32(cu.GetValue(regTextSize, 2).ToString()) );

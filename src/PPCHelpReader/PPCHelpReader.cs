@@ -176,15 +176,14 @@ namespace PPCHelpReader
                     if( Info.Extension.ToLower() == ".chi" || Info.Extension.ToLower() == ".chw" || Info.Extension.ToLower() == ".chq" )
                     {
                         // Companion extensions (.chi, .chw, .chq) are mapped to .chm, and .hxi to
-                        // .hxs, so opening any of them loads the main help file. Replace acts on
-                        // the whole lower-cased path, so every occurrence of the extension text is
-                        // changed, not only the last one.
-                        FileNameToOpen = FileNameToOpen.ToLower().Replace( Info.Extension.ToLower(), ".chm" );
+                        // .hxs, so opening any of them loads the main help file. Only the
+                        // extension of the lower-cased path is changed.
+                        FileNameToOpen = Path.ChangeExtension( FileNameToOpen.ToLower(), ".chm" );
                     }
                     
                     if( Info.Extension.ToLower() == ".hxi" )
                     {
-                        FileNameToOpen = FileNameToOpen.ToLower().Replace( Info.Extension.ToLower(), ".hxs" );
+                        FileNameToOpen = Path.ChangeExtension( FileNameToOpen.ToLower(), ".hxs" );
                     }
                     // Under Mono the tabs are filled (SelectedIndexChanged) only once their control has a window
                     IntPtr tabsHandle = tabControl1.Handle ;
@@ -478,6 +477,13 @@ namespace PPCHelpReader
                 TempDir = Convert.ToString( key.GetValue("TempDir", TempDirDefault ));
             }
             catch { }
+            finally
+            {
+                if( key != null )
+                {
+                    key.Close();
+                }
+            }
 
             // An empty registry value falls back to the default, so the path never becomes just
             // "\HelpReaderTemp" at the root.
@@ -513,12 +519,20 @@ namespace PPCHelpReader
             // the file passed as "%1".
             RegistryKey classesRoot = Registry.ClassesRoot.OpenSubKey( @"\", true );
                 
-            classesRoot.CreateSubKey( "." + FileExt ).SetValue("", FileExt + "File" );
+            RegistryKey Ext = classesRoot.CreateSubKey( "." + FileExt );
+            Ext.SetValue("", FileExt + "File" );
+            Ext.Close();
             RegistryKey File = classesRoot.CreateSubKey( FileExt + "File" );
             File.SetValue("", "Help File" );
 
-            File.CreateSubKey(@"DefaultIcon").SetValue("", Program + "," + IconNumber.ToString() );
-            File.CreateSubKey(@"Shell\Open\Command").SetValue("", "\"" + Program + "\" \"%1\"");
+            RegistryKey Icon = File.CreateSubKey(@"DefaultIcon");
+            Icon.SetValue("", Program + "," + IconNumber.ToString() );
+            Icon.Close();
+            RegistryKey Command = File.CreateSubKey(@"Shell\Open\Command");
+            Command.SetValue("", "\"" + Program + "\" \"%1\"");
+            Command.Close();
+            File.Close();
+            classesRoot.Close();
         }
 
 		static void Main(string[] args)
@@ -565,14 +579,15 @@ namespace PPCHelpReader
         /// <param name="e"></param>
         private void mnuOpen_Click(object sender, System.EventArgs e)
         {
-            if( helpSystem != null )
-            {
-                helpSystem = null ;
-            }
             string FileName = "";
             openFileDialog1.InitialDirectory = GetInitialDir() ;
             if( openFileDialog1.ShowDialog() == DialogResult.OK  ) 
             {
+                // The open file is let go only once another is chosen, so a cancel keeps it
+                if( helpSystem != null )
+                {
+                    helpSystem = null ;
+                }
                 Cursor.Current  =  Cursors.WaitCursor;
 
                 FileName = openFileDialog1.FileName ;
@@ -882,9 +897,12 @@ namespace PPCHelpReader
         /// <returns>a valid matching TOCItem or null</returns>
         private TOCItem FindTOCItem( string Url )
         {
-            // Precondition: the contents tree has been filled, because Nodes[0] is read without a
-            // count check. The search walks the TOCItem Next chain from the first item, not the
-            // tree nodes.
+            // A file without contents has an empty tree, and nothing is found. The search walks
+            // the TOCItem Next chain from the first item, not the tree nodes.
+            if( tvContents.Nodes.Count == 0 )
+            {
+                return null;
+            }
             TOCItem TOC = (TOCItem)tvContents.Nodes[0].Tag;
             Url = CheckURL( Url );
 
@@ -941,8 +959,9 @@ namespace PPCHelpReader
             }
             
             // The contents tree's selected node is used only while the Contents tab is the
-            // selected tab. Here SelectedNode is assumed to be non-null.
-            if( tabControl1.TabPages.Count > 0 && tabControl1.SelectedIndex == tabControl1.TabPages.IndexOf( tabContents ) )
+            // selected tab (a file without contents has none). Here SelectedNode is assumed to be
+            // non-null.
+            if( tabControl1.TabPages.Contains( tabContents ) && tabControl1.SelectedIndex == tabControl1.TabPages.IndexOf( tabContents ) )
             {
                 TOCItem Node = (TOCItem)tvContents.SelectedNode.Tag ;
                 if( Node != null )
@@ -1259,17 +1278,16 @@ namespace PPCHelpReader
         {
             Cursor.Current = Cursors.WaitCursor;
             int Index = -1 ;
-            int Len = txtIndex.Text.Length ;
             string Text = txtIndex.Text.Trim().ToLower() ;
+            int Len = Text.Length ;
             foreach (IndexItem2 it in lbIndex.Items)
             {
                 Index++;
                 string s = it.Title ;
                 s = s.ToLower();
-                // Len is the untrimmed text length while Text is trimmed, so a typed leading or
-                // trailing space makes the prefix compare fail. The first title that matches is
-                // selected.
-                if( txtIndex.Text.Length <= s.Length )
+                // Len is the trimmed text's length, so a typed leading or trailing space is
+                // ignored. The first title that matches is selected.
+                if( Len <= s.Length )
                 {
                     if( s.Substring( 0, Len ) == Text )
                     {

@@ -59,9 +59,9 @@ namespace HelpReader.Tests
 			return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
 		}
 
-		private static void Call(object o, string name, params object[] args)
+		private static object Call(object o, string name, params object[] args)
 		{
-			o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
+			return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
 		}
 
 		private static string[] Texts(MenuItem menu)
@@ -113,6 +113,15 @@ namespace HelpReader.Tests
 			Assert.True(tabs.Enabled);
 			Assert.Equal(3, tabs.TabPages.Count);
 			Assert.Equal(3, ((TreeView)Field(reader, "tvContents")).Nodes.Count);
+			reader.Dispose();
+		}
+
+		[Fact]
+		public void LinkWithoutContentsNamesNoEntry()
+		{
+			// A file without contents leaves the tree empty
+			PPCHelpReader.PPCHelpReader reader = new PPCHelpReader.PPCHelpReader(new string[0]);
+			Assert.Null(Call(reader, "FindTOCItem", "html/setup.htm"));
 			reader.Dispose();
 		}
 
