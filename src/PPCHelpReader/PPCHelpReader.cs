@@ -730,51 +730,52 @@ namespace PPCHelpReader
             helpSystem = new HelpSystem() ;
             helpSystem.StatusHandlerEvent +=new StatusHandler( helpSystem_StatusHandlerEvent );
             helpSystem.ProgressHandlerEvent +=new ProgressHandler( helpSystem_ProgressHandlerEvent );
-            // Flags is a bit set passed to HelpSystem.Open. It starts at 2 and each enabled
-            // registry option adds its bit. CreateSearch is three-way: 0 adds 16, 1 adds 8, and
-            // any other value adds neither. RemoveDisplayNone adds 768, which sets two bits.
-            int Flags = 2 ;
+            // Flags is a bit set passed to HelpSystem.Open. It starts at Defaults and each enabled
+            // registry option adds its bit. CreateSearch is three-way: 0 adds WriteQuickLoadCache,
+            // 1 adds ReadIndexTree, and any other value adds neither. RemoveDisplayNone adds 768,
+            // which sets two bits.
+            int Flags = (int)ParseFlags.Defaults ;
             RegistryKey key = null;
 
             try
             {
-                // OpenSubKey returns null when the key is absent, and then only the base flag 2 is
-                // used. LoadParams instead creates the key.
+                // OpenSubKey returns null when the key is absent, and then only the base flag
+                // Defaults is used. LoadParams instead creates the key.
                 key = Registry.CurrentUser.OpenSubKey (@"Software\PPCHelpReader.NET");
                 if( key != null )
                 {
                     int i = Convert.ToInt32( key.GetValue("AllowCHB", 1) );
                     if( i != 0 )
                     {
-                        Flags += 4;
+                        Flags += (int)ParseFlags.ReadQuickLoadCache;
                     }
                 
                     i = Convert.ToInt32( key.GetValue("WipeTempDir", 0) );
                     if( i != 0 )
                     {
-                        Flags += 32;
+                        Flags += (int)HelpFlags.MSHELP_FLAG_DELETE_CACHE;
                     }
                 
                     i = Convert.ToInt32( key.GetValue("CreateSearch", 1) );
                     if( i == 0 )
                     {
-                        Flags += 16;
+                        Flags += (int)ParseFlags.WriteQuickLoadCache;
                     }
                     if( i == 1 )
                     {
-                        Flags += 8;
+                        Flags += (int)ParseFlags.ReadIndexTree;
                     }
 
                     i = Convert.ToInt32( key.GetValue("RemoveScriptTags", 0) );
                     if( i != 0 )
                     {
-                        Flags += 128;
+                        Flags += (int)HelpFlags.MSHELP_FLAG_STRIP_JAVASCRIPT;
                     }
 
                     i = Convert.ToInt32( key.GetValue("RemoveXMLTags", 0) );
                     if( i != 0 )
                     {
-                        Flags += 64;
+                        Flags += (int)HelpFlags.MSHELP_FLAG_STRIP_XML_TAGS;
                     }
 
                     i = Convert.ToInt32( key.GetValue("RemoveDisplayNone", 0) );
@@ -786,13 +787,13 @@ namespace PPCHelpReader
                     i = Convert.ToInt32( key.GetValue("UseHTTPDecode", 0) );
                     if( i != 0 )
                     {
-                        Flags += 1024;
+                        Flags += (int)HelpFlags.MSHELP_FLAG_HTTPDECODE_PAGE;
                     }
 
                     i = Convert.ToInt32( key.GetValue("IgnoreImages", 0) );
                     if( i != 0 )
                     {
-                        Flags +=2048 ;
+                        Flags += (int)HelpFlags.MSHELP_FLAG_STRIPIMAGES_AND_LINKS_FROM_XML;
                     }
                 }
             }
@@ -1485,19 +1486,19 @@ namespace PPCHelpReader
         }
         private void helpSystem_StatusHandlerEvent(int Level, string Info )
         {
-            if( Level == 0 && lbInfo != null )
+            if( Level == (int)ProcessingLevel.Applictation_Level && lbInfo != null )
             {
                 lbInfo.Text = Info ;
                 lbInfo.Update();
                 Refresh();
             }
-            if( Level == 1 && lbInfo2 != null )
+            if( Level == (int)ProcessingLevel.FilesList_Level && lbInfo2 != null )
             {
                 lbInfo2.Text = Info ;
                 lbInfo2.Update();
                 Refresh();
             }
-            if( Level == 2 && lbInfo3 != null )
+            if( Level == (int)ProcessingLevel.File_Level && lbInfo3 != null )
             {
                 lbInfo3.Text = Info ;
                 lbInfo3.Update();

@@ -23,11 +23,11 @@ namespace MSHelpLib.BaseCode
 		/// <summary>
 		/// Flags: build the search index when it is initialised
 		/// </summary>
-		private const int IndexOnLoadFlags = 24;
+		private const int IndexOnLoadFlags = (int)(ParseFlags.ReadIndexTree | ParseFlags.WriteQuickLoadCache);
 		/// <summary>
 		/// Flag: save the built search index to the archive
 		/// </summary>
-		private const int SaveIndexOnLoadFlag = 16;
+		private const int SaveIndexOnLoadFlag = (int)ParseFlags.WriteQuickLoadCache;
 
 		/// <summary>
 		/// 
