@@ -51,7 +51,6 @@ namespace PPCHelpReader
 			InitializeComponent();
 
 			webBrowser1 = new OpenNETCF.Windows.Forms.WebBrowser();
-			webBrowser1 = new OpenNETCF.Windows.Forms.WebBrowser();
 			webBrowser1.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
 			webBrowser1.Location = new System.Drawing.Point(0,0);
 			webBrowser1.Size = new System.Drawing.Size(this.Width,this.Height-1);

@@ -1399,9 +1399,7 @@ namespace PPCHelpReader
                 {
                     SearchResultsRow row = (SearchResultsRow)this._hits.DefaultView[index].Row;
                     ListViewItem item = new ListViewItem( row.Title );
-                    string Loc = row.Location ;
-                    string FileName = Loc ;
-                    string[] Loc2 = FileName.Split( '\\') ;
+                    string[] Loc2 = row.Location.Split( '\\') ;
                     item.SubItems.Add( Loc2[Loc2.Length - 1] );                    
                     item.SubItems.Add( row.Rank.ToString() );
                     lvSearch.Items.Add( item );

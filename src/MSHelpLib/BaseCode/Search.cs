@@ -178,9 +178,7 @@ namespace MSHelpLib.BaseCode
 						{
 							// First pass
 							ArrayList al = new ArrayList();
-							// The count is stored as a boxed int, because later reads unbox it
-							// with (int).
-							al.Add(new DictionaryEntry(nPos, (int)1));
+							al.Add(new DictionaryEntry(nPos, 1));
 							SearchIndex.Add(strWord, al);
 						}
 					}
