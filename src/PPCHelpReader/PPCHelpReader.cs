@@ -547,11 +547,11 @@ namespace PPCHelpReader
             RegisterFileType( "hxi", 0 ) ;
             RegisterFileType( "msh", 0 ) ;
 
-            PPCHelpReader pPCHelpReader = null ;
+            PPCHelpReader helpReader = null ;
             try
             {
-                pPCHelpReader = new PPCHelpReader( args );
-                System.Windows.Forms.Application.Run( pPCHelpReader );
+                helpReader = new PPCHelpReader( args );
+                System.Windows.Forms.Application.Run( helpReader );
             }
             catch( Exception E )
             {
@@ -564,12 +564,12 @@ namespace PPCHelpReader
             }
             finally
             {
-                if( pPCHelpReader != null )
+                if( helpReader != null )
                 {
-                    pPCHelpReader.Close();
-                    pPCHelpReader.Dispose();
+                    helpReader.Close();
+                    helpReader.Dispose();
                 }
-                pPCHelpReader = null;
+                helpReader = null;
             }
         }
         /// <summary>
